@@ -61,8 +61,15 @@ namespace Game
         public void Execute(string line)
         {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string command = words.FirstOrDefault();
             Agent main = Agent.Main;
-            switch (words.FirstOrDefault())
+            if (main == null && new[] { "enemy", "hold", "shield", "move", "flags" }.Contains(command))
+            {
+                this._output.WriteLine("no battle: start one with battle");
+                return;
+            }
+
+            switch (command)
             {
                 case null:
                     break;
@@ -157,7 +164,7 @@ namespace Game
                     Mission.Current = null;
                     break;
                 default:
-                    this._output.WriteLine("unknown command: " + words[0]);
+                    this._output.WriteLine("unknown command: " + command);
                     break;
             }
         }
