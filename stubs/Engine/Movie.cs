@@ -39,7 +39,7 @@ namespace TaleWorlds.GauntletUI.Data
         public void Print(TextWriter output)
         {
             int hiddenBelowDepth = int.MaxValue;
-            foreach (Widget widget in this._widgets.Where(widget => widget.Attributes.Count > 0))
+            foreach (Widget widget in this._widgets)
             {
                 if (widget.Depth > hiddenBelowDepth)
                 {
