@@ -79,7 +79,7 @@ namespace TaleWorlds.GauntletUI.Data
             }
 
             int split = path.LastIndexOf('.');
-            object owner = split < 0 ? this._dataSource : this.Read(path.Substring(0, split));
+            object owner = this.Read(path.Substring(0, split + 1));
             PropertyInfo property = owner.GetType().GetProperty(path.Substring(split + 1));
             property.SetValue(owner, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
         }
@@ -88,7 +88,7 @@ namespace TaleWorlds.GauntletUI.Data
         {
             Widget button = this._widgets.FirstOrDefault(widget => (string)widget.Element.Attribute("Command.Click") == command)
                 ?? throw new ArgumentException("No button has the command " + command);
-            object owner = button.Context.Length == 0 ? this._dataSource : this.Read(button.Context.TrimEnd('.'));
+            object owner = this.Read(button.Context);
             owner.GetType().GetMethod(command, AnyMethod).Invoke(owner, null);
         }
 
@@ -98,7 +98,7 @@ namespace TaleWorlds.GauntletUI.Data
             if (dataSource != null)
             {
                 context += dataSource.Trim('{', '}') + ".";
-                TypeOf(this._dataSource.GetType(), context.TrimEnd('.'));
+                TypeOf(this._dataSource.GetType(), context);
             }
 
             foreach (XAttribute attribute in element.Attributes().Where(attribute => attribute.Value.StartsWith("@")))
@@ -107,7 +107,7 @@ namespace TaleWorlds.GauntletUI.Data
             }
 
             string command = (string)element.Attribute("Command.Click");
-            if (command != null && TypeOf(this._dataSource.GetType(), context.TrimEnd('.')).GetMethod(command, AnyMethod) == null)
+            if (command != null && TypeOf(this._dataSource.GetType(), context).GetMethod(command, AnyMethod) == null)
             {
                 throw new MissingMethodException("The data source has no command " + command);
             }
@@ -119,10 +119,13 @@ namespace TaleWorlds.GauntletUI.Data
             }
         }
 
+        /// <summary>
+        /// Empty names are skipped, so a widget's context ("" or "Selector.") reads as a path too.
+        /// </summary>
         private object Read(string path)
         {
             object value = this._dataSource;
-            foreach (string name in path.Split('.'))
+            foreach (string name in path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 value = value?.GetType().GetProperty(name).GetValue(value);
             }
