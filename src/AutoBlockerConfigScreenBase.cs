@@ -35,6 +35,9 @@ namespace AutoBlocker
         protected override void OnActivate()
         {
             base.OnActivate();
+            // OnDeactivate cleared the focus flag when another screen went on top, so it is set
+            // again before the layer asks for focus.
+            _gauntletLayer.IsFocusLayer = true;
             ScreenManager.TrySetFocus(_gauntletLayer);
         }
 

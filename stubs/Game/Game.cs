@@ -95,10 +95,10 @@ namespace Game
                     }
                     break;
                 case "set":
-                    Movies().Single().SetValue(words[1], words[2]);
+                    FocusedMovie().SetValue(words[1], words[2]);
                     break;
                 case "click":
-                    Movies().Single().Click(words[1]);
+                    FocusedMovie().Click(words[1]);
                     break;
                 case "battle":
                     this._module.StartMission();
@@ -172,6 +172,14 @@ namespace Game
         private static GauntletMovie[] Movies()
         {
             return ScreenManager.TopScreen?.Layers.OfType<GauntletLayer>().SelectMany(layer => layer.Movies).ToArray() ?? new GauntletMovie[0];
+        }
+
+        /// <summary>
+        /// Input reaches only the layer that holds the focus, as in the game.
+        /// </summary>
+        private static GauntletMovie FocusedMovie()
+        {
+            return (ScreenManager.FocusedLayer as GauntletLayer)?.Movies.Single() ?? throw new InvalidOperationException("no layer has the input focus");
         }
 
         private static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);

@@ -53,6 +53,10 @@ namespace AutoBlocker.Tests
 
             Assert.Equal("main menu", this.Run("click CancelAction", "screen").Trim());
             Assert.Equal(config, File.ReadAllText(this.ConfigPath));
+
+            // A screen that another covered takes the input again once that one closes.
+            this.Run("open AutoBlocker", "open AutoBlocker", "click CancelAction");
+            Assert.Equal("main menu", this.Run("click CancelAction", "screen").Trim());
         }
 
         [Fact]
