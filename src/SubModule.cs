@@ -464,10 +464,10 @@ namespace AutoBlocker
                         Agent mainAgent = Main;
                         Agent mayBeNearestPlayerLookingAtEnemy = myEnemy.Current;
 
-                        // Agents whose dot product between the look direction and the offset to
-                        // the player falls under 0.88 are treated as outside the facing cone and
-                        // never become the focus.
-                        if (Vec3.DotProduct(mainAgent.LookDirection, mayBeNearestPlayerLookingAtEnemy.Position - mainAgent.Position) < minPlayerLookDotFromRadarEnemy) continue; //if agent is way to the right or left, skip
+                        // Agents whose dot product between the look direction and the normalized
+                        // direction to them falls under 0.88 (about 28 degrees off the look) are
+                        // treated as outside the facing cone and never become the focus.
+                        if (Vec3.DotProduct(mainAgent.LookDirection, (mayBeNearestPlayerLookingAtEnemy.Position - mainAgent.Position).NormalizedCopy()) < minPlayerLookDotFromRadarEnemy) continue; //if agent is way to the right or left, skip
 
                         if (nearestPlayerLookingAtEnemy == null) nearestPlayerLookingAtEnemy = mayBeNearestPlayerLookingAtEnemy;
                         else

@@ -37,6 +37,15 @@ namespace TaleWorlds.Library
         public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);
 
         public static float DotProduct(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+
+        /// <summary>
+        /// The same direction at length 1; a zero vector stays zero, as it has no direction.
+        /// </summary>
+        public Vec3 NormalizedCopy()
+        {
+            float length = (float)Math.Sqrt(DotProduct(this, this));
+            return length > 0 ? new Vec3(this.x / length, this.y / length, this.z / length) : this;
+        }
     }
 
     /// <summary>

@@ -11,7 +11,8 @@ namespace AutoBlocker.Tests
         public void FocusIsTheEnemyAheadPickedByItsAttack()
         {
             this.Start();
-            this.Run("battle", "enemy behind 0 -2 AttackRight AttackRelease 0.3", "hold Up");
+            // Neither the enemy behind nor the one well off to the side is in front.
+            this.Run("battle", "enemy behind 0 -2 AttackRight AttackRelease 0.3", "enemy side 4 3 AttackRight AttackRelease 0.3", "hold Up");
             this.AssertGuardStays("DefendUp");
 
             this.Run("enemy a 0 2 AttackLeft AttackReady 0.3");
