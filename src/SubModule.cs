@@ -37,6 +37,11 @@ namespace AutoBlocker
         private Timer timeBeforeCanClickAgainForOnClickBlockStyleTimer;
         private Timer timeBeforeDroppingGuardForOnClickBlockStyleTimer;
         private const float minPlayerLookDotFromRadarEnemy = 0.88f;
+        /// <summary>
+        /// blockStyles also holds the shield styles, so the last weapon style is taken from its own
+        /// enum.
+        /// </summary>
+        private static readonly int lastWeaponBlockStyle = Enum.GetValues(typeof(WeaponBlockStyles)).Length - 1;
         private readonly Timer getFocusEnemyLogicTimer;
         private bool playerIsStuckBlockingForOnClickBlockStyle = false;
         private bool playerIsDroppingGuardForOnClickBlockStyle = false;
@@ -427,21 +432,21 @@ namespace AutoBlocker
         }
 
         /// <summary>
-        /// Wraps past either end of the range from 0 to blockStyles.Count. Going beyond the top
-        /// gives 0, and going below 0 gives blockStyles.Count.
+        /// Wraps past either end of the range from 0 to lastWeaponBlockStyle. Going beyond the top
+        /// gives 0, and going below 0 gives lastWeaponBlockStyle.
         /// </summary>
         internal void ShuffleBlockStyle(int direction)
         {
-            if ((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle + direction > blockStyles.Count) SetBlockStyle(0);
-            else if ((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle + direction < 0) SetBlockStyle(blockStyles.Count);
+            if ((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle + direction > lastWeaponBlockStyle) SetBlockStyle(0);
+            else if ((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle + direction < 0) SetBlockStyle(lastWeaponBlockStyle);
             else SetBlockStyle((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle + direction);
         }
 
         internal void SetBlockStyle(int blockStyle)
         {
-            // The value is clamped to the range from 0 to blockStyles.Count and saved to disk at
+            // The value is clamped to the range from 0 to lastWeaponBlockStyle and saved to disk at
             // once.
-            AutoBlockerConfigManager.config.currentWeaponBlockStyle = (WeaponBlockStyles)MathF.Clamp(blockStyle, 0, blockStyles.Count);
+            AutoBlockerConfigManager.config.currentWeaponBlockStyle = (WeaponBlockStyles)MathF.Clamp(blockStyle, 0, lastWeaponBlockStyle);
             AutoBlockerConfigManager.SaveConfig();
         }
 
