@@ -254,11 +254,11 @@ namespace AutoBlocker
                             {
                                 Vec2 movementInput = Main.MovementInputVector;
                                 // Forward/back input wins over sideways input. y is rounded to 1
-                                // or -1. x is doubled before rounding, so full right (1) gives 2
-                                // and full left (-1) gives -2. With no input, the last direction
-                                // is reused, so the block direction holds while the player stands
-                                // still.
-                                int amountMoving = (movementInput.y != 0) ? MathF.Round(movementInput.y) : (movementInput.x != 0) ? MathF.Round(movementInput.x + (1 * Main.MovementInputVector.x)) : playerLastMoveDirectionForConstantMoveBlockStyle;
+                                // or -1. x is doubled after rounding, so right gives 2 and left
+                                // gives -2, and a partial sideways input never reads as forward or
+                                // back. With no input, the last direction is reused, so the block
+                                // direction holds while the player stands still.
+                                int amountMoving = (movementInput.y != 0) ? MathF.Round(movementInput.y) : (movementInput.x != 0) ? MathF.Round(movementInput.x) * 2 : playerLastMoveDirectionForConstantMoveBlockStyle;
 
                                 if(movementToBlockDirections.ContainsKey(amountMoving))
                                 {

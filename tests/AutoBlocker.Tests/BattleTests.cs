@@ -72,6 +72,9 @@ namespace AutoBlocker.Tests
 
             this.Run("move 0 0");
             this.AssertGuardStays("DefendLeft");
+            // A partial sideways input is not forward.
+            this.Run("move 0.4 0");
+            this.AssertGuardStays("DefendLeft");
         }
 
         [Fact]
