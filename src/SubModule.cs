@@ -564,10 +564,10 @@ namespace AutoBlocker
                             {
                                 // The config is read again on every pass, so a style changed in
                                 // the menu takes effect without restarting the loop.
-                                AutoBlockerShieldBlockStyle bS = (AutoBlockerShieldBlockStyle)blockStyles[AutoBlockerConfigManager.config.currentShieldBlockStyle];
-                                if (ShouldRunShieldBlockLogic(bS))
+                                AutoBlockerShieldBlockStyle shieldBlockStyle = (AutoBlockerShieldBlockStyle)blockStyles[AutoBlockerConfigManager.config.currentShieldBlockStyle];
+                                if (ShouldRunShieldBlockLogic(shieldBlockStyle))
                                 {
-                                    switch (bS.shieldBlockStyle)
+                                    switch (shieldBlockStyle.shieldBlockStyle)
                                     {
                                         case ShieldBlockStyles.AlwaysBlockDown:
                                             SetPlayerMovementFlags(MovementControlFlag.DefendDown, true);
@@ -589,8 +589,8 @@ namespace AutoBlocker
                                     }
                                 }
 
-                                AutoBlockerWeaponBlockStyle wS = (AutoBlockerWeaponBlockStyle)blockStyles[AutoBlockerConfigManager.config.currentWeaponBlockStyle];
-                                if (IsDefenseKeybindDown()) wS.blockLogic.Invoke();
+                                AutoBlockerWeaponBlockStyle weaponBlockStyle = (AutoBlockerWeaponBlockStyle)blockStyles[AutoBlockerConfigManager.config.currentWeaponBlockStyle];
+                                if (IsDefenseKeybindDown()) weaponBlockStyle.blockLogic.Invoke();
                             }
                         }
                         
