@@ -458,16 +458,16 @@ namespace AutoBlocker
             if (Main != null)
             {
                 IEnumerable<Agent> nearbyAgents = Mission.Current?.GetNearbyEnemyAgents(Main.Position.AsVec2, maxEnemySearchRadius, Mission.Current.PlayerTeam);
-                IEnumerator<Agent> myEnemy = null;
+                IEnumerator<Agent> nearbyAgentsEnumerator = null;
                 Agent nearestPlayerLookingAtEnemy = null;
 
-                if (nearbyAgents != null) myEnemy = nearbyAgents.GetEnumerator();
+                if (nearbyAgents != null) nearbyAgentsEnumerator = nearbyAgents.GetEnumerator();
 
-                if (myEnemy != null)
-                    while (myEnemy.MoveNext())
+                if (nearbyAgentsEnumerator != null)
+                    while (nearbyAgentsEnumerator.MoveNext())
                     {
                         Agent mainAgent = Main;
-                        Agent mayBeNearestPlayerLookingAtEnemy = myEnemy.Current;
+                        Agent mayBeNearestPlayerLookingAtEnemy = nearbyAgentsEnumerator.Current;
 
                         // Agents whose dot product between the look direction and the normalized
                         // direction to them falls under 0.88 (about 28 degrees off the look) are
