@@ -489,7 +489,7 @@ namespace AutoBlocker
                                 mayBeNearestPlayerLookingAtEnemyActionStage == ActionStage.AttackRelease//theyre attacking
                                 &&
                                 !(
-                                    (mayBeNearestPlayerLookingAtEnemy.GetCurrentActionDirection(1).HasAnyFlag(UsageDirection.AttackLeft | UsageDirection.AttackRight) || mayBeNearestPlayerLookingAtEnemy.GetCurrentActionDirection(1).ToString() == "AttackUp")//and theyre attacking in one of these directions
+                                    (mayBeNearestPlayerLookingAtEnemy.GetCurrentActionDirection(1).HasAnyFlag(UsageDirection.AttackLeft | UsageDirection.AttackRight) || mayBeNearestPlayerLookingAtEnemy.GetCurrentActionDirection(1) == UsageDirection.AttackUp)//and theyre attacking in one of these directions
                                     && mayBeNearestPlayerLookingAtEnemy.GetCurrentActionProgress(1) >= 0.8f //and theyre already far into the attack
                                 )
                             )) continue; //only evaluate agents that are attacking and not yet far into their attack
