@@ -393,7 +393,7 @@ namespace AutoBlocker
         /// Unsubscribes right away, so the focus search timer starts once per mission
         /// initialization.
         /// </summary>
-        void OnHaveMainAgent(object mission, System.ComponentModel.PropertyChangedEventArgs sender)
+        void OnHaveMainAgent(object mission, System.ComponentModel.PropertyChangedEventArgs eventArgs)
         {
             ((Mission)mission).OnMainAgentChanged -= OnHaveMainAgent;
 
