@@ -622,10 +622,10 @@ namespace AutoBlocker
                 {
                     // Turn flags are masked out so that turning while blocking does not count as a
                     // different block.
-                    MovementControlFlag moveFlagsWithoutCurrentlyPreformingEventFlags = Main.MovementFlags & ~(MovementControlFlag.TurnLeft) & ~(MovementControlFlag.TurnRight);
+                    MovementControlFlag movementFlagsWithoutTurnFlags = Main.MovementFlags & ~(MovementControlFlag.TurnLeft) & ~(MovementControlFlag.TurnRight);
                     // An empty movement flag set also counts as already blocking, which stops the
                     // styles from writing flags.
-                    retVal = ((Main.DefendDirectionToMovementFlag(Main.GetCurrentActionDirection(1)) == moveFlagsWithoutCurrentlyPreformingEventFlags) && (moveFlagsWithoutCurrentlyPreformingEventFlags == attackToBlockDirections[enemy.AttackDirection])) || moveFlagsWithoutCurrentlyPreformingEventFlags == MovementControlFlag.None;
+                    retVal = ((Main.DefendDirectionToMovementFlag(Main.GetCurrentActionDirection(1)) == movementFlagsWithoutTurnFlags) && (movementFlagsWithoutTurnFlags == attackToBlockDirections[enemy.AttackDirection])) || movementFlagsWithoutTurnFlags == MovementControlFlag.None;
                 }
             }
 
