@@ -258,12 +258,12 @@ namespace AutoBlocker
                                 // gives -2, and a partial sideways input never reads as forward or
                                 // back. With no input, the last direction is reused, so the block
                                 // direction holds while the player stands still.
-                                int amountMoving = (movementInput.y != 0) ? MathF.Round(movementInput.y) : (movementInput.x != 0) ? MathF.Round(movementInput.x) * 2 : playerLastMoveDirectionForConstantMoveBlockStyle;
+                                int moveDirection = (movementInput.y != 0) ? MathF.Round(movementInput.y) : (movementInput.x != 0) ? MathF.Round(movementInput.x) * 2 : playerLastMoveDirectionForConstantMoveBlockStyle;
 
-                                if(movementToBlockDirections.ContainsKey(amountMoving))
+                                if(movementToBlockDirections.ContainsKey(moveDirection))
                                 {
-                                    SetPlayerMovementFlags(movementToBlockDirections[amountMoving], true);
-                                    playerLastMoveDirectionForConstantMoveBlockStyle = amountMoving;
+                                    SetPlayerMovementFlags(movementToBlockDirections[moveDirection], true);
+                                    playerLastMoveDirectionForConstantMoveBlockStyle = moveDirection;
                                 }
                             }
                     )
