@@ -329,18 +329,18 @@ namespace AutoBlocker
             // An exact type match filters out other block style kinds. Items are added in the
             // dictionary's enumeration order, and that order has to match the enum values for the
             // index mapping to hold.
-            foreach (AutoBlockerWeaponBlockStyle blockStyle in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerWeaponBlockStyle)))
+            foreach (AutoBlockerWeaponBlockStyle weaponBlockStyle in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerWeaponBlockStyle)))
             {
-                WeaponBlockStyleSelector.AddItem(new SelectorItemVM(blockStyle.name));
+                WeaponBlockStyleSelector.AddItem(new SelectorItemVM(weaponBlockStyle.name));
             }
             // Same index-to-enum contract as the weapon selector, here for ShieldBlockStyles.
             ShieldBlockStyleSelector = new SelectorVM<SelectorItemVM>((int)AutoBlockerConfigManager.config.currentShieldBlockStyle, (SelectorVM<SelectorItemVM> Selector) =>
             {
                 ShieldBlockStyleDescription = blockStyles[(ShieldBlockStyles)Selector.SelectedIndex].description;
             });
-            foreach (AutoBlockerShieldBlockStyle blockStyle2 in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerShieldBlockStyle)))
+            foreach (AutoBlockerShieldBlockStyle shieldBlockStyle in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerShieldBlockStyle)))
             {
-                ShieldBlockStyleSelector.AddItem(new SelectorItemVM(blockStyle2.name));
+                ShieldBlockStyleSelector.AddItem(new SelectorItemVM(shieldBlockStyle.name));
             }
             IgnoreShield = AutoBlockerConfigManager.config.ignoreShield;
             // Redundant after the IgnoreShield setter, but it guarantees the inverse is set even
