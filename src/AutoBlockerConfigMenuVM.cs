@@ -319,26 +319,26 @@ namespace AutoBlocker
             // The callback turns the selected index straight into a WeaponBlockStyles value. Items
             // must therefore be added in enum order, and the index must stay within the weapon
             // styles that were added.
-            WeaponBlockStyleSelector = new SelectorVM<SelectorItemVM>((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle, (SelectorVM<SelectorItemVM> Selector) =>
+            WeaponBlockStyleSelector = new SelectorVM<SelectorItemVM>((int)AutoBlockerConfigManager.config.currentWeaponBlockStyle, selector =>
             {
-                WeaponBlockStyleDescription = blockStyles[(WeaponBlockStyles)Selector.SelectedIndex].description;
+                WeaponBlockStyleDescription = blockStyles[(WeaponBlockStyles)selector.SelectedIndex].description;
                 // The drag sliders are shown only for ConstantDrag. The cast assumes every
                 // WeaponBlockStyles key maps to an AutoBlockerWeaponBlockStyle.
-                ShouldShowConstantDragSensitivitySliders = ((AutoBlockerWeaponBlockStyle)blockStyles[(WeaponBlockStyles)Selector.SelectedIndex]).weaponBlockStyle == WeaponBlockStyles.ConstantDrag;
+                ShouldShowConstantDragSensitivitySliders = ((AutoBlockerWeaponBlockStyle)blockStyles[(WeaponBlockStyles)selector.SelectedIndex]).weaponBlockStyle == WeaponBlockStyles.ConstantDrag;
             });
             // An exact type match filters out other block style kinds. Items are added in the
             // dictionary's enumeration order, and that order has to match the enum values for the
             // index mapping to hold.
-            foreach (AutoBlockerWeaponBlockStyle weaponBlockStyle in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerWeaponBlockStyle)))
+            foreach (AutoBlockerWeaponBlockStyle weaponBlockStyle in blockStyles.Values.Where(val => val.GetType() == typeof(AutoBlockerWeaponBlockStyle)))
             {
                 WeaponBlockStyleSelector.AddItem(new SelectorItemVM(weaponBlockStyle.name));
             }
             // Same index-to-enum contract as the weapon selector, here for ShieldBlockStyles.
-            ShieldBlockStyleSelector = new SelectorVM<SelectorItemVM>((int)AutoBlockerConfigManager.config.currentShieldBlockStyle, (SelectorVM<SelectorItemVM> Selector) =>
+            ShieldBlockStyleSelector = new SelectorVM<SelectorItemVM>((int)AutoBlockerConfigManager.config.currentShieldBlockStyle, selector =>
             {
-                ShieldBlockStyleDescription = blockStyles[(ShieldBlockStyles)Selector.SelectedIndex].description;
+                ShieldBlockStyleDescription = blockStyles[(ShieldBlockStyles)selector.SelectedIndex].description;
             });
-            foreach (AutoBlockerShieldBlockStyle shieldBlockStyle in blockStyles.Values.Where((AutoBlockerBlockStyle val) => val.GetType() == typeof(AutoBlockerShieldBlockStyle)))
+            foreach (AutoBlockerShieldBlockStyle shieldBlockStyle in blockStyles.Values.Where(val => val.GetType() == typeof(AutoBlockerShieldBlockStyle)))
             {
                 ShieldBlockStyleSelector.AddItem(new SelectorItemVM(shieldBlockStyle.name));
             }
