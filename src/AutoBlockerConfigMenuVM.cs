@@ -399,19 +399,17 @@ namespace AutoBlocker
         public override void RefreshValues()
         {
             base.RefreshValues();
-            SelectorVM<SelectorItemVM> weaponSelector = WeaponBlockStyleSelector;
-            if (weaponSelector != null)
+            if (WeaponBlockStyleSelector != null)
             {
                 // Setting SelectedIndex fires the selector callback, which updates the description
                 // and slider visibility.
-                weaponSelector.SelectedIndex = (int)AutoBlockerConfigManager.config.currentWeaponBlockStyle;
-                weaponSelector.RefreshValues();
+                WeaponBlockStyleSelector.SelectedIndex = (int)AutoBlockerConfigManager.config.currentWeaponBlockStyle;
+                WeaponBlockStyleSelector.RefreshValues();
             }
-            SelectorVM<SelectorItemVM> shieldSelector = ShieldBlockStyleSelector;
-            if (shieldSelector != null)
+            if (ShieldBlockStyleSelector != null)
             {
-                shieldSelector.SelectedIndex = (int)AutoBlockerConfigManager.config.currentShieldBlockStyle;
-                shieldSelector.RefreshValues();
+                ShieldBlockStyleSelector.SelectedIndex = (int)AutoBlockerConfigManager.config.currentShieldBlockStyle;
+                ShieldBlockStyleSelector.RefreshValues();
             }
             IgnoreShield = AutoBlockerConfigManager.config.ignoreShield;
             IgnoreShieldOpposite = !IgnoreShield;
